@@ -1,0 +1,68 @@
+namespace CalriNix.Cache
+{
+    using System;
+    using System.IO;
+    using System.Runtime.Serialization.Formatters.Binary;
+    using StackExchange.Redis;
+
+    public class CacheManager
+    {
+        private IDatabase cache;
+
+        public CacheManager(string ConnectionString)
+        {
+            ConnectionMultiplexer connection = ConnectionMultiplexer.Connect(ConnectionString);
+            cache = connection.GetDatabase();
+        }
+
+        public string Get(string key)
+        {
+            return (string)cache.StringGet(key);
+        }
+
+        public T Get<T>(string key)
+        {
+            var buf = cache.StringGet(key);
+            return buf.IsNullOrEmpty ? default(T) : Deserialize<T>(buf);
+        }
+
+        public void Set(string key, object value, int time = 0)
+        {
+            if (time > 0)
+                cache.StringSet(key, Serialize(value), TimeSpan.FromMinutes(time));
+            else
+                cache.StringSet(key, Serialize(value));
+
+        }
+
+        private static byte[] Serialize(object o)
+        {
+            if (o == null)
+            {
+                return null;
+            }
+            BinaryFormatter binaryFormatter = new BinaryFormatter();
+            using (MemoryStream memoryStream = new MemoryStream())
+            {
+                binaryFormatter.Serialize(memoryStream, o);
+                byte[] objectDataAsStream = memoryStream.ToArray();
+                return objectDataAsStream;
+            }
+        }
+
+        private static T Deserialize<T>(byte[] stream)
+        {
+            if (stream == null)
+            {
+                return default(T);
+            }
+
+            BinaryFormatter binaryFormatter = new BinaryFormatter();
+            using (MemoryStream memoryStream = new MemoryStream(stream))
+            {
+                T result = (T)binaryFormatter.Deserialize(memoryStream);
+                return result;
+            }
+        }
+    }
+}
