@@ -46,7 +46,7 @@ namespace CalriNix.Example
             Console.WriteLine("dir lists: {0}", string.Join(" ", blobs.GetBlobUrlList("example", "dir")));
             Console.WriteLine("a.png deleted: {0}", blobs.DeleteBlob("example", "a.png"));
             Console.WriteLine("dir emptied: {0}", blobs.DeleteAllBlob("example", "dir"));
-            Console.WriteLine("container lists after: {0}", blobs.GetBlobList("example").Count);
+            Console.WriteLine("blobs left: {0}", blobs.GetBlobList("example").Count);
             Console.WriteLine("container deleted: {0}", blobs.DeleteContainer("example"));
         }
     }
