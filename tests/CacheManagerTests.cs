@@ -37,10 +37,13 @@ namespace CalriNix.Tests
         }
 
         [Fact]
-        public void Get_ReadsStringWrittenByAnotherClient()
+        public void Get_ReadsStringSetHereOrWrittenByAnotherClient()
         {
             redis.StringSet("test:plain", "written elsewhere");
             Assert.Equal("written elsewhere", cache.Get("test:plain"));
+
+            cache.Set("test:text", "set here");
+            Assert.Equal("set here", cache.Get("test:text"));
         }
     }
 }

@@ -17,7 +17,15 @@ namespace CalriNix.Cache
 
         public string Get(string key)
         {
-            return (string)cache.StringGet(key);
+            var buf = cache.StringGet(key);
+            try
+            {
+                return Deserialize<string>(buf);
+            }
+            catch
+            {
+                return buf;
+            }
         }
 
         public T Get<T>(string key)
