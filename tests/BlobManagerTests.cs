@@ -44,8 +44,8 @@ namespace CalriNix.Tests
         [Fact]
         public void PutBlob_CreatesContainerAndStoresFile()
         {
-            Assert.Equal("http://mediastore.example/photo", blobs.PutBlob(name, "photo", new MemoryFile("image/jpeg", "bytes")));
-            Assert.Equal(@"http://mediastore.example/dir\photo", blobs.PutBlob(name, "photo", new MemoryFile("image/png", "more"), "dir"));
+            Assert.Equal("http://mediastore.example/" + name + "/photo.png", blobs.PutBlob(name, "photo", new MemoryFile("image/jpeg", "bytes")));
+            Assert.Equal("http://mediastore.example/" + name + @"/dir\photo.png", blobs.PutBlob(name, "photo", new MemoryFile("image/png", "more"), "dir"));
             Assert.Equal("", blobs.PutBlob(name, "none", null));
 
             var container = blobs.GetContainer(name);

@@ -174,7 +174,7 @@ namespace CalriNix.Storage
                 blob.Properties.ContentType = content.ContentType;
                 blob.UploadFromStream(content.InputStream);
 
-                blobUri = string.Format("http://mediastore.example/{0}", blobName);
+                blobUri = string.Format("http://mediastore.example/{0}/{1}", containerName, blob.Name);
             }
             catch
             {
