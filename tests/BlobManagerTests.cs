@@ -82,8 +82,9 @@ namespace CalriNix.Tests
         public void DeleteAllBlob_EmptiesDirectoryOnly_FalseWhenContainerMissing()
         {
             UploadThree();
+            blobs.PutBlob(name, "d", new MemoryFile("image/png", "d"), "dir2");
             Assert.True(blobs.DeleteAllBlob(name, "dir"));
-            Assert.Equal("a.png", Names());
+            Assert.Equal("dir2/ a.png", Names());
             Assert.False(blobs.DeleteAllBlob("calrinix-missing", "dir"));
         }
     }

@@ -214,7 +214,7 @@ namespace CalriNix.Storage
             try
             {
                 var container = GetContainer(containerNmae);
-                var blobList = container.ListBlobs(dirName, true);
+                var blobList = GetDirectory(container, dirName ?? string.Empty).ListBlobs(true);
                 foreach (CloudBlockBlob item in blobList)
                 {
                     container.GetBlockBlobReference(item.Name).DeleteIfExists();
