@@ -209,11 +209,11 @@ namespace CalriNix.Storage
             return isSucc;
         }
 
-        public bool DeleteAllBlob(string containerNmae, string dirName)
+        public bool DeleteAllBlob(string containerName, string dirName)
         {
             try
             {
-                var container = GetContainer(containerNmae);
+                var container = GetContainer(containerName);
                 var blobList = GetDirectory(container, dirName ?? string.Empty).ListBlobs(true);
                 foreach (CloudBlockBlob item in blobList)
                 {
