@@ -53,8 +53,7 @@ namespace CalriNix.Cache
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 binaryFormatter.Serialize(memoryStream, o);
-                byte[] objectDataAsStream = memoryStream.ToArray();
-                return objectDataAsStream;
+                return memoryStream.ToArray();
             }
         }
 
@@ -68,8 +67,7 @@ namespace CalriNix.Cache
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             using (MemoryStream memoryStream = new MemoryStream(stream))
             {
-                T result = (T)binaryFormatter.Deserialize(memoryStream);
-                return result;
+                return (T)binaryFormatter.Deserialize(memoryStream);
             }
         }
     }
