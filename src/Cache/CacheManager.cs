@@ -57,15 +57,15 @@ namespace CalriNix.Cache
             }
         }
 
-        private static T Deserialize<T>(byte[] stream)
+        private static T Deserialize<T>(byte[] data)
         {
-            if (stream == null)
+            if (data == null)
             {
                 return default(T);
             }
 
             BinaryFormatter binaryFormatter = new BinaryFormatter();
-            using (MemoryStream memoryStream = new MemoryStream(stream))
+            using (MemoryStream memoryStream = new MemoryStream(data))
             {
                 return (T)binaryFormatter.Deserialize(memoryStream);
             }
